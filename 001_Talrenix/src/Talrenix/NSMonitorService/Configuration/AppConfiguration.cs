@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging.Configuration;
 using Microsoft.Extensions.Logging.EventLog;
 using NSMonitorService.MonitorServices;
 using Talrenix.FileLogging.LoggingProvider;
+using Talrenix.NSMonitorService.MonitorServices;
 
 namespace Talrenix.NSMonitorService.Configuration;
 
@@ -16,6 +17,8 @@ public class AppConfiguration
 {
     // Only create one instance of the AppConfiguration class
     private static AppConfiguration? _instance;
+    //The service name that InstallerActions gives the service
+    private const string ServiceName = "NSMonitorService";
     private string _navServerFolderPath;
     private string _bcServerFolderPath;
     private IHostBuilder _applicationBuilder;
@@ -51,6 +54,42 @@ public class AppConfiguration
     public int PowerShellVersionMinor { get; set; }
     public bool SetExecutionPolicy { get; set; }
     public bool UseNavAdminTool { get; set; }
+
+    //Load the settings and set up the host, only through GetAppConfiguration
+    private AppConfiguration()
+    {
+        _navServerFolderPath = Environment.ExpandEnvironmentVariables(@"%ProgramFiles%\Microsoft Dynamics NAV");
+        _bcServerFolderPath = Environment.ExpandEnvironmentVariables(@"%ProgramFiles%\Microsoft Dynamics 365 Business Central");
+
+        //Defaults for the settings that appsettings.json leaves out
+        AppLogPath = Path.Combine(AppContext.BaseDirectory, "Logs");
+        LogRollingIntervalConfig = "day";
+        SpecificServerinstances = [];
+        MonitorMethodsSequentialExecute = [];
+
+        //A Windows service starts in another working folder, so the settings are read beside the program
+        AppSettings = new ConfigurationBuilder()
+            .SetBasePath(AppContext.BaseDirectory)
+            .AddJsonFile("appsettings.json")
+            .Build();
+
+        LoadAppSettings();
+        LoadServerVersion();
+
+        _applicationBuilder = Host.CreateDefaultBuilder()
+            .UseWindowsService(options => options.ServiceName = ServiceName)
+            .ConfigureLogging(logging =>
+            {
+                logging.AddConfiguration(AppSettings.GetSection("Logging"));
+                logging.AddProvider(new FileLoggerProvider(AppLogPath, LogRollingIntervalConfig));
+                logging.Services.Configure<EventLogSettings>(settings => settings.SourceName = ServiceName);
+            })
+            .ConfigureServices(services =>
+            {
+                services.AddHostedService<MainBackgroundService>();
+                services.AddSingleton<IMonitorService, JobqueueMonitor>();
+            });
+    }
 
     //Get singleton instance of application configuration
     public static AppConfiguration GetAppConfiguration()
