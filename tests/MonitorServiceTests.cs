@@ -61,6 +61,7 @@ public class MonitorHost
 public class MonitorServiceTests : IClassFixture<MonitorHost>
 {
     private const string PulseTimes = @"\|\d{8}\|\d{6}\|\d{8}\|\d{6}\tda-DK$";
+    private static readonly string ServiceProgram = Path.Combine(ProgramRun.RepositoryRoot, "001_Talrenix/src/bin/Debug/net10.0");
     private readonly MonitorHost _monitor;
 
     public MonitorServiceTests(MonitorHost monitor)
@@ -137,10 +138,23 @@ public class MonitorServiceTests : IClassFixture<MonitorHost>
     }
 
     [Fact]
+    public void StartTakesTheBusinessCentralFolderWhenItExists()
+    {
+        string programFiles = ProgramRun.NewFolder();
+        Directory.CreateDirectory(programFiles + @"\Microsoft Dynamics NAV/110");
+        Directory.CreateDirectory(programFiles + @"\Microsoft Dynamics 365 Business Central/Tools");
+        Directory.CreateDirectory(programFiles + @"\Microsoft Dynamics 365 Business Central/140");
+
+        var (_, output) = ProgramRun.Run("timeout", programFiles, new() { ["ProgramFiles"] = programFiles }, "8", "dotnet", Path.Combine(ServiceProgram, "NSMonitorService.dll"));
+
+        Assert.Contains($@"Server base path not found: {programFiles}\Microsoft Dynamics 365 Business Central\140\Service", output);
+    }
+
+    [Fact]
     public void StartIsRefusedWithoutTheNavAdminTool()
     {
         string program = Path.Combine(ProgramRun.NewFolder(), "NSMonitorService");
-        ProgramRun.Run("cp", ProgramRun.RepositoryRoot, [], "-r", Path.Combine(ProgramRun.RepositoryRoot, "001_Talrenix/src/bin/Debug/net10.0"), program);
+        ProgramRun.Run("cp", ProgramRun.RepositoryRoot, [], "-r", ServiceProgram, program);
         string settings = Path.Combine(program, "appsettings.json");
         File.WriteAllText(settings, File.ReadAllText(settings).Replace("\"UseNavAdminTool\": true", "\"UseNavAdminTool\": false"));
 
