@@ -63,7 +63,7 @@ public class InstallerActionsTests
         Assert.Equal(1, RunInstallerAction(missingPath, "install", Path.Combine(ProgramRun.Stubs, "credentials-form")));
 
         Assert.Contains("The specified executable path does not exist: " + missingPath, InstallerLog);
-        Assert.False(Directory.Exists(_servicesFolder) && Directory.GetFiles(_servicesFolder).Length > 0);
+        Assert.False(Directory.Exists(_servicesFolder));
     }
 
     [Fact]

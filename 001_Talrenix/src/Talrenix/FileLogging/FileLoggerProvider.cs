@@ -16,6 +16,7 @@ public class FileLoggerProvider : ILoggerProvider, ISupportExternalScope
     public FileLoggerProvider(string logFolder, string rollingInterval)
     {
         _logFolder = logFolder;
+        Directory.CreateDirectory(logFolder);
         // Any other interval than hour or minute rolls once a day
         _fileNameDateFormat = rollingInterval switch
         {
@@ -39,7 +40,6 @@ public class FileLoggerProvider : ILoggerProvider, ISupportExternalScope
     {
         lock (_fileLock)
         {
-            Directory.CreateDirectory(_logFolder);
             File.AppendAllText(Path.Combine(_logFolder, $"log_{time.ToString(_fileNameDateFormat)}.txt"), entry);
         }
     }
