@@ -37,13 +37,13 @@ public class InstallerActionsTests
     public void InstallWithCredentialsCreatesDescribesAndStartsTheService()
     {
         _environment["FORM_USER"] = @"DOMAIN\svc-monitor";
-        _environment["FORM_PASSWORD"] = "S3cret pass";
+        _environment["FORM_PASSWORD"] = "S3cret \"pass";
         _environment["FORM_START"] = "True";
 
         RunInstallerAction(_executablePath, "install", Path.Combine(ProgramRun.Stubs, "credentials-form"));
 
         Assert.Equal(
-            $"binPath={_executablePath}\nobj=DOMAIN\\svc-monitor\npassword=S3cret pass\ndescription=Monitorering af Navision Stat installationer\nstate=running\n",
+            $"binPath={_executablePath}\nobj=DOMAIN\\svc-monitor\npassword=S3cret \"pass\ndescription=Monitorering af Navision Stat installationer\nstate=running\n",
             ServiceRecord);
     }
 
@@ -75,7 +75,7 @@ public class InstallerActionsTests
         Assert.False(File.Exists(Path.Combine(_servicesFolder, "NSMonitorService")));
 
         Assert.Equal(1, RunInstallerAction(_executablePath, "uninstall", "no-form"));
-        Assert.Contains("Error in sc command: delete \"NSMonitorService\", [SC] OpenService FAILED 1060", InstallerLog);
+        Assert.Contains("Error in sc command: delete NSMonitorService, [SC] OpenService FAILED 1060", InstallerLog);
     }
 
     [Fact]

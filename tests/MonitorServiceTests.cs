@@ -143,7 +143,10 @@ public class MonitorServiceTests : IClassFixture<MonitorHost>
         string programFiles = ProgramRun.NewFolder();
         Directory.CreateDirectory(programFiles + @"\Microsoft Dynamics NAV/110");
         Directory.CreateDirectory(programFiles + @"\Microsoft Dynamics 365 Business Central/Tools");
-        Directory.CreateDirectory(programFiles + @"\Microsoft Dynamics 365 Business Central/140");
+        for (int version = 90; version <= 140; version++)
+        {
+            Directory.CreateDirectory(programFiles + $@"\Microsoft Dynamics 365 Business Central/{version}");
+        }
 
         var (_, output) = ProgramRun.Run("timeout", programFiles, new() { ["ProgramFiles"] = programFiles }, "8", "dotnet", Path.Combine(ServiceProgram, "NSMonitorService.dll"));
 

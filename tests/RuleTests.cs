@@ -8,7 +8,7 @@ namespace Tests;
 
 /// <summary>
 /// The rules that the pulse and the logging rest on: the PowerShell script that a command becomes,
-/// the SQL server name, and the log file of the file logger.
+/// the SQL server name and its tenant fetch, and the log file of the file logger.
 /// </summary>
 public class RuleTests
 {
@@ -44,6 +44,14 @@ public class RuleTests
     public void SqlServerNameJoinsTheInstanceButNotTheDefaultOne(string server, string instance, string expected)
     {
         Assert.Equal(expected, SQLHandler.GetSqlServerWithInstance(server, instance));
+    }
+
+    [Fact]
+    public void TenantsFromADatabaseThatCannotBeReadAreAnErrorNotAnEmptyList()
+    {
+        var sqlHandler = new SQLHandler(LoggerFactory.Create(_ => { }).CreateLogger("Monitor"), "localhost", "", "Demo Database");
+
+        Assert.ThrowsAny<Exception>(() => sqlHandler.GetTenants());
     }
 
     [Theory]

@@ -76,7 +76,7 @@ class Program
 
             if (action.ToLowerInvariant().Equals("uninstall"))
             {
-                ExecuteCommand($"delete \"{serviceName}\"");
+                ExecuteCommand("delete", serviceName);
             }
             else
             {
@@ -88,19 +88,19 @@ class Program
 
                 if (needsPassword)
                 {
-                    ExecuteCommand($"create \"{serviceName}\" binPath= \"{executablePath}\" obj= \"{username}\" password= \"{password}\"");
+                    ExecuteCommand("create", serviceName, "binPath=", executablePath, "obj=", username, "password=", password);
                 }
                 else
                 {
-                    ExecuteCommand($"create \"{serviceName}\" binPath= \"{executablePath}\"");
+                    ExecuteCommand("create", serviceName, "binPath=", executablePath);
 
                 }
 
-                ExecuteCommand($"description  \"{serviceName}\" \"{description}\"");
+                ExecuteCommand("description", serviceName, description);
 
                 if (startAfterInstallation)
                 {
-                    ExecuteCommand($"start \"{serviceName}\"");
+                    ExecuteCommand("start", serviceName);
                 }
             }
 
@@ -112,14 +112,17 @@ class Program
         }
     }
 
-    static void ExecuteCommand(string command)
+    static void ExecuteCommand(params string[] arguments)
     {
         try
         {
             using (Process process = new Process())
             {
                 process.StartInfo.FileName = "sc.exe";
-                process.StartInfo.Arguments = command;
+                foreach (string argument in arguments)
+                {
+                    process.StartInfo.ArgumentList.Add(argument);
+                }
                 process.StartInfo.RedirectStandardOutput = true;
                 process.StartInfo.RedirectStandardError = true;
                 process.StartInfo.UseShellExecute = false;
@@ -128,11 +131,11 @@ class Program
                 string output = process.StandardOutput.ReadToEnd();
                 string error = process.StandardError.ReadToEnd();
                 process.WaitForExit();
-                if (!string.IsNullOrWhiteSpace(error))
+                if (!string.IsNullOrWhiteSpace(error) || process.ExitCode != 0)
                 {
-                    string loggedCommand = Regex.Replace(command, "password= \"[^\"]*\"", "password= \"***\"");
-                    OutputError("Error in sc command: " + loggedCommand + ", " + error);
-                    throw new Exception(error);
+                    string loggedCommand = Regex.Replace(string.Join(" ", arguments), "password= .*", "password= ***", RegexOptions.Singleline);
+                    OutputError("Error in sc command: " + loggedCommand + ", " + error + output);
+                    throw new Exception(error + output);
                 }
             }
         }

@@ -25,8 +25,7 @@ namespace NSMonitorService.SQL
         }
 
         /// <summary>
-        /// Returns whatever tenants were read before a failure; any error is written to stderr and
-        /// never thrown.
+        /// Throws when the tenants cannot all be read, so a failure never passes as a short list.
         /// </summary>
         public List<Tenant> GetTenants()
         {
@@ -45,7 +44,7 @@ namespace NSMonitorService.SQL
                 while (reader.Read())
                 {
                     // Each row holds tenant settings as an XML blob; a row whose XML fails to
-                    // parse ends the whole loop through the catch.
+                    // parse fails the whole fetch through the catch.
                     byte[] tenantSettings = (byte[])reader["tenantsettings"];
                     using var stream = new MemoryStream(tenantSettings);
                     using var streamreader = new StreamReader(stream);
@@ -68,9 +67,9 @@ namespace NSMonitorService.SQL
             }
             catch (Exception ex)
             {
-                // This goes to stderr rather than the injected logger, so it does not reach the
-                // configured log sinks.
+                // Rethrown, so the caller logs it through the injected logger.
                 Console.Error.WriteLine("Could not fetch tenant list from app database: " + Database + ". Error: " + ex.Message);
+                throw;
             }
 
             return tenants;

@@ -172,8 +172,8 @@ public class AppConfiguration
     //Get server version folder path from Microsoft Dynamics NAV\Service folder
     private string GetServerVersion(string baseFolderPath)
     {
-        // Returns the first directory whose name is a whole number, in the order the file system
-        // gives, or null when the folder is missing or has none.
+        // Returns the directory whose name is the highest whole number, the newest version, or null
+        // when the folder is missing or has none.
         if (Directory.Exists(baseFolderPath))
         {
             string[] baseDirectories = Directory.GetDirectories(baseFolderPath);
@@ -182,9 +182,10 @@ public class AppConfiguration
             List<string> validSubDirs = baseDirectories
                 .Select(Path.GetFileName)  // Get just the directory names
                 .Where(dir => int.TryParse(dir, out _))  // Filter to only include numeric names
+                .OrderByDescending(int.Parse)
                 .ToList();
 
-            // Select the first directory in the filtered list
+            // Select the newest version in the filtered list
             return validSubDirs.FirstOrDefault();
         }
 
