@@ -209,22 +209,20 @@ namespace Talrenix.NSMonitorService.ServiceTier
                     if (Multitenant)
                     {
                         // Using SQL because of lack of permissions using Powershell fetch
-                        var SQLHandler = new SQLHandler(_logger, DatabaseServer, DatabaseInstance, DatabaseName);
+                        var sqlHandler = new SQLHandler(_logger, DatabaseServer, DatabaseInstance, DatabaseName);
                         // In multitenant mode tenants come from the app database, which lists them
                         // even without admin-cmdlet permissions.
-                        tenantList = SQLHandler.GetTenants();
+                        tenantList = sqlHandler.GetTenants();
                     }
                     else
                     {
-                        List<Tenant> defaultTenantList = [];
                         var tenant = new Tenant
                         {
                             Id = "default",
                             DatabaseServer = SQLHandler.GetSqlServerWithInstance(DatabaseServer, DatabaseInstance),
                             DatabaseName = DatabaseName
                         };
-                        defaultTenantList.Add(tenant);
-                        tenantList = defaultTenantList;
+                        tenantList = [tenant];
                     }
 
                     for (int i = 0; i < tenantList.Count; i++)
