@@ -32,18 +32,18 @@ public class JobqueueMonitor : IMonitorService
 
         var serverInstances = _appServer.GetServerInstances();
 
-        bool UseSpecificServerinstance = false;
+        bool useSpecificServerinstance = false;
 
         if (_configuration.SpecificServerinstances.Count > 0)
         {
-            UseSpecificServerinstance = true;
+            useSpecificServerinstance = true;
             _logger.LogInformation($"Using {_configuration.SpecificServerinstances.Count} specific serverinstances");
         }
 
         foreach (var serverInstance in serverInstances)
         {
             //Check if user has defined specific serverinstances to monitor
-            if (UseSpecificServerinstance && !_configuration.SpecificServerinstances.Contains(serverInstance.Name.ToUpperInvariant())) //Check if serverinstance is in the list of specific serverinstances
+            if (useSpecificServerinstance && !_configuration.SpecificServerinstances.Contains(serverInstance.Name.ToUpperInvariant())) //Check if serverinstance is in the list of specific serverinstances
             {
                 _logger.LogTrace($"Skipping serverinstance {serverInstance.Name} at it is not in the list of specific serverinstances to monitor");
                 continue;
@@ -101,8 +101,8 @@ public class JobqueueMonitor : IMonitorService
         // the end time.
         var utcTimeNow = DateTime.Now.ToUniversalTime();
         // Dates use ddMMyyyy and times HHmmss in UTC, for example 05032024 and 142530.
-        var invokeAfterTime = utcTimeNow.ToString("ddMMyyyy");
-        var invokeAfterTimeOfDay = utcTimeNow.ToString("HHmmss");
+        var startDate = utcTimeNow.ToString("ddMMyyyy");
+        var startTime = utcTimeNow.ToString("HHmmss");
 
         int monitorMethodsInvoked = 0;
         int monitorMethodsToInvoke = _configuration.MonitorMethodsSequentialExecute.Count;
@@ -129,7 +129,7 @@ public class JobqueueMonitor : IMonitorService
         }
         //Pulse every x minutes to let NS know the Monitor Service is still up and running
         string pulseMessage = $"NS Monitor Service Pulse: {monitorMethodsInvoked}/{monitorMethodsToInvoke} monitor methods invoked successfully";
-        string monitorID = pulseMessage?? "";
+        string pulseArgument = pulseMessage;
         string logFunction = _configuration.LogPulseSuccessMethod;
 
         // Any single method failure switches the pulse to the failure method and appends the
@@ -138,16 +138,16 @@ public class JobqueueMonitor : IMonitorService
         {
             psError += " (See logs for details)";
             logFunction = _configuration.LogPulseFailureMethod;
-            monitorID = $"{monitorID}|{psError}";
+            pulseArgument = $"{pulseArgument}|{psError}";
         }
         utcTimeNow = DateTime.Now.ToUniversalTime();
         string dateToday = utcTimeNow.ToString("ddMMyyyy");
         string timeNow = utcTimeNow.ToString("HHmmss");
 
         // Final layout is message[|errors]|startDate|startTime|endDate|endTime, split by "|".
-        monitorID = $"{monitorID}|{invokeAfterTime}|{invokeAfterTimeOfDay}|{dateToday}|{timeNow}";
+        pulseArgument = $"{pulseArgument}|{startDate}|{startTime}|{dateToday}|{timeNow}";
 
-        if (instance.InvokeCodeunit(tenant.Id, companyName, _configuration.MonitorCodeunitID, logFunction, monitorID, languageCode))
+        if (instance.InvokeCodeunit(tenant.Id, companyName, _configuration.MonitorCodeunitID, logFunction, pulseArgument, languageCode))
         {
             _logger.LogDebug($"Invoke {logFunction}, {tenant.DatabaseName}, \"{companyName}\": {pulseMessage}");
             return true;
