@@ -32,7 +32,7 @@ public class PSCommandHandler
             return this;
         }
 
-        if (value is string && string.IsNullOrEmpty((string)value))
+        if (value is string text && string.IsNullOrEmpty(text))
         {
             return this;
         }
@@ -97,25 +97,25 @@ public class PSCommandHandler
             foreach (var param in command.Parameters)
             {
                 // if value is boolean, the switch is only added when present
-                if (param.Value is bool)
+                if (param.Value is bool isPresent)
                 {
-                    if ((bool)param.Value)
+                    if (isPresent)
                     {
                         // For switch present, we don't need to specify a value
                         result.AppendFormat(" -{0}", param.Name);
                     }
                 }
-                else if (param.Value is string && ((string)param.Value).StartsWith("$_."))
+                else if (param.Value is string scriptBlock && scriptBlock.StartsWith("$_."))
                 {
                     // A value starting with "$_." is wrapped in a script block, for example
                     // "$_.Name" becomes -Filter { $_.Name }.
-                    result.AppendFormat(" -{0} {{ {1} }}", param.Name, (string)param.Value);
+                    result.AppendFormat(" -{0} {{ {1} }}", param.Name, scriptBlock);
                 }
-                else if (param.Value is string && ((string)param.Value).StartsWith("$"))
+                else if (param.Value is string variable && variable.StartsWith("$"))
                 {
                     // Any other value starting with "$" is passed as a variable reference, for
                     // example -Credential $psCredential.
-                    result.AppendFormat(" -{0} {1}", param.Name, (string)param.Value);
+                    result.AppendFormat(" -{0} {1}", param.Name, variable);
                 }
                 else
                 {
