@@ -17,7 +17,7 @@ namespace Talrenix.NSMonitorService.PS
     {
         private readonly ILogger _logger;
         private const string NavAdminToolRelativePath = @"\NavAdminTool.ps1";
-        private string servicename;
+        private string _serviceName;
         private string _navAdminToolPath;
         private bool _useSpecificVersion = false;
         private int _versionMajor = 0;
@@ -36,7 +36,7 @@ namespace Talrenix.NSMonitorService.PS
         public PowerShellHandler(string serviceName, string serverBasePath, bool useLatestPSVersion, ILogger logger)
         {
             _logger = logger;
-            this.servicename = serviceName;
+            this._serviceName = serviceName;
             this._navAdminToolPath = $"{serverBasePath}{NavAdminToolRelativePath}";
             if (!useLatestPSVersion)
             {
@@ -53,7 +53,7 @@ namespace Talrenix.NSMonitorService.PS
         public PowerShellHandler(string serviceName, string serverBasePath, ILogger logger)
         {
             _logger = logger;
-            this.servicename = serviceName;
+            this._serviceName = serviceName;
             this._navAdminToolPath = $"{serverBasePath}{NavAdminToolRelativePath}";
         }
 
@@ -71,9 +71,7 @@ namespace Talrenix.NSMonitorService.PS
             {
                 // An empty ScriptBlock is passed as the init script, so nothing extra runs in the
                 // child process before the command.
-                PowerShellProcessInstance psProcessInstance = this._useSpecificVersion ? new(new Version(_versionMajor, _versionMinor), null, ScriptBlock.Create(""), false) : new();
-                powerShellProcessInstance = psProcessInstance;
-                using (psProcessInstance)
+                using (powerShellProcessInstance = this._useSpecificVersion ? new(new Version(_versionMajor, _versionMinor), null, ScriptBlock.Create(""), false) : new())
                 {
                     using (runSpace = RunspaceFactory.CreateOutOfProcessRunspace(null, powerShellProcessInstance))
                     {
@@ -122,8 +120,7 @@ namespace Talrenix.NSMonitorService.PS
                             HadErrors = powerShell.HadErrors;
                             if (HadErrors)
                             {
-                                string ErrorString = string.Join("\n", powerShell.Streams.Error.Select(e => e.ToString()));
-                                LastError = ErrorString;
+                                LastError = string.Join("\n", powerShell.Streams.Error.Select(e => e.ToString()));
                             }
 
                             // This is skipped when Invoke throws, but the PowerShell object is
