@@ -114,8 +114,7 @@ public class AppConfiguration
     public double GetRetentionDaysInHours(double retentionDays)
     {
         // For example 1.5 days gives 36 hours.
-        var retentionDaysInHours = retentionDays * 24;
-        return retentionDaysInHours;
+        return retentionDays * 24;
     }
 
     #region Private Methods
@@ -265,7 +264,7 @@ public class AppConfiguration
     private string LoadPathPart(string part)
     {
         // Unknown names give "", which leaves the placeholder unchanged.
-        var result = part switch
+        return part switch
         {
             "Directory" => AppDomain.CurrentDomain.BaseDirectory,
             "AppData" => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -283,7 +282,6 @@ public class AppConfiguration
             "Programs" => Environment.GetFolderPath(Environment.SpecialFolder.Programs),
             _ => ""
         };
-        return result;
     }
 
     #endregion
